@@ -86,13 +86,25 @@ public static class Host
         }
     }
 
-    /// <summary>The game's animation, roughly: a thigh forward, the chest turned, the left hand at the sword's second grip.</summary>
+    /// <summary>The game's animation, roughly: a thigh forward, the chest turned, and both hands on the sword in
+    /// front: the right arm swung forward, the left hand brought to the sword's second grip.</summary>
     public static void Pose(GameObject body, float amount)
     {
         Bone(body, "thigh.r").localRotation = Quaternion.AngleAxis(-40f * amount, Vector3.right);
-        Bone(body, "chest").localRotation = Quaternion.AngleAxis(45f * amount, Vector3.up);
+        var chest = Bone(body, "chest");
+        chest.localRotation = Quaternion.AngleAxis(45f * amount, Vector3.up);
+        Aim(Bone(body, "upper_arm.r"), Bone(body, "hand.r"), chest.TransformPoint(new Vector3(-0.1f, -0.25f, 0.4f)), amount);
         var hand = Bone(body, "hand.l");
-        hand.position = Vector3.Lerp(hand.parent.TransformPoint(new Vector3(0, -0.27f, 0.03f)),
-            Bone(body, "SwordHandPlacement.l").position, amount);
+        Aim(Bone(body, "upper_arm.l"), hand, Bone(body, "SwordHandPlacement.l").position, amount);
+        if (amount >= 1)
+            hand.position = Bone(body, "SwordHandPlacement.l").position;
+    }
+
+    // turns the upper arm from its rest so that the hand points at the target
+    static void Aim(Transform upper, Transform hand, Vector3 target, float amount)
+    {
+        upper.localRotation = Quaternion.identity;
+        var aim = Quaternion.FromToRotation(hand.position - upper.position, target - upper.position);
+        upper.rotation = Quaternion.Slerp(Quaternion.identity, aim, amount) * upper.rotation;
     }
 }

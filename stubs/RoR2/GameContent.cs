@@ -28,11 +28,11 @@ node calf.r thigh.r 0 -0.45 0.02 0 0 0
 node foot.r calf.r 0 -0.42 -0.04 0 0 0
 node toe.r foot.r 0 -0.05 0.15 0 0 0
 node upper_arm.l chest -0.2 0.12 0 0 0 0
-node lower_arm.l upper_arm.l -0.05 -0.3 0 0 0 0
-node hand.l lower_arm.l 0 -0.27 0.03 0 0 0
+node lower_arm.l upper_arm.l -0.12 -0.28 0 0 0 0
+node hand.l lower_arm.l -0.08 -0.25 0.03 0 0 0
 node upper_arm.r chest 0.2 0.12 0 0 0 0
-node lower_arm.r upper_arm.r 0.05 -0.3 0 0 0 0
-node hand.r lower_arm.r 0 -0.27 0.03 0 0 0
+node lower_arm.r upper_arm.r 0.12 -0.28 0 0 0 0
+node hand.r lower_arm.r 0.08 -0.25 0.03 0 0 0
 node SwordBase hand.r 0 -0.05 0.05 0 0 0
 node SwordHandPlacement.r SwordBase 0 0.05 -0.05 0 0 0
 node SwordHandPlacement.l SwordBase 0 0.05 0.08 0 0 0
