@@ -43,7 +43,6 @@ namespace UnityEngine
         public static Vector3 Cross(Vector3 a, Vector3 b) =>
             new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 ProjectOnPlane(Vector3 v, Vector3 normal)
         {
             var n2 = normal.sqrMagnitude;
@@ -152,7 +151,7 @@ namespace UnityEngine
     // Unity's fields m<row><column>; the product and the inverse go through System.Numerics' matrix of the same layout.
     public struct Matrix4x4
     {
-        public float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
+        internal float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
 
         static Matrix4x4 From(N.Matrix4x4 n) => new Matrix4x4
         {

@@ -32,22 +32,20 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         readonly Color[] pixels;
+        readonly int width;
 
         public Texture2D(int width, int height)
         {
             this.width = width;
-            this.height = height;
             pixels = new Color[width * height];
         }
 
-        public int width { get; }
-        public int height { get; }
         public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
     }
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
+        internal Texture2D texture;
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
     }
@@ -81,7 +79,6 @@ namespace UnityEngine
         public float GetFloat(string property) => values.TryGetValue(property, out var v) && v is float f ? f : 0f;
         public void SetFloat(string property, float value) => values[property] = value;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 }
 
