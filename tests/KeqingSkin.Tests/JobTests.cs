@@ -190,6 +190,12 @@ public class JobTests
         Assert.InRange(bent, 0.01f, 1f);
         Assert.Equal(bent, Quaternion.Angle(Quaternion.identity, hair.localRotation), 2);
 
+        KeqingSkinPlugin.BreastJiggle.Value = 0;
+        var still = Host.Spawn(Keqing);
+        Host.RunFrames(1);
+        Assert.DoesNotContain(Host.Model(still).GetComponentsInChildren<DynamicBone>(true), d => d.m_Root.name.StartsWith("dyn_Breast"));
+        Assert.Null(Host.Bone(still, "dyn_Breast_L_A01_tip"));
+
         KeqingSkinPlugin.Physics.Value = false;
         var off = Host.Spawn(Keqing);
         Host.RunFrames(1);

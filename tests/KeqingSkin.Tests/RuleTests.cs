@@ -71,6 +71,20 @@ public class RuleTests
         Near(new Vector3(0, 0.2f, 0.1f), Push(0, 0.2f, 0.1f), 1e-4f);
         Near(new Vector3(0.4f, -0.05f, 0), Push(0.4f, -0.05f, 0), 1e-4f);
         Near(new Vector3(0, -0.05f, 0), Push(0, -0.05f, 0), 1e-4f);
+
+        // his left forearm swung in across his belly: her forearm ends out of the skirt, not only her wrist
+        Host.RunFrames(1, () =>
+        {
+            Host.Bone(body, "upper_arm.l").localRotation = Quaternion.AngleAxis(20, Vector3.forward);
+            Host.Bone(body, "lower_arm.l").localRotation = Quaternion.AngleAxis(60, Vector3.forward);
+        });
+        var elbow = P(body, "kq_lower_arm.l");
+        var wrist = P(body, "kq_hand.l");
+        for (var n = 1; n <= 4; n++)
+        {
+            var p = Vector3.Lerp(elbow, wrist, n / 4f) - new Vector3(0, 1, 0);
+            Near(p, Push(p.x, p.y, p.z), 0.01f);
+        }
     }
 
     [Fact]
