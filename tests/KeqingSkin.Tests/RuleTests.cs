@@ -19,7 +19,7 @@ public class RuleTests
         Transform upper = null, lower = null, end = null;
         var root = new GameObject("root").transform;
         root.position = new Vector3(2, 0, 1);
-        Transform Chain()
+        void Chain()
         {
             upper = new GameObject("upper").transform;
             upper.SetParent(root, false);
@@ -30,7 +30,6 @@ public class RuleTests
             end = new GameObject("end").transform;
             end.SetParent(lower, false);
             end.localPosition = new Vector3(0, -0.4f, 0);
-            return upper;
         }
         var ms = new ModelSpace(root);
 
