@@ -1,6 +1,8 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx.Bootstrap;
+using Brateria.Shared.Skins;
 using Example;
 using RoR2;
 using RoR2.UI;
@@ -99,6 +101,11 @@ public class JobTests
         Host.RunFrames(2);
         Assert.Equal(His, Host.Drawn(body));
         Assert.Equal(before, lights.Select(l => l.color));
+
+        // her model has looked Keqing up by now; a model asked about another skin looks that one up
+        Host.Model(body).GetComponent<ModelSkinController>().ApplySkin(Keqing);
+        var other = new SkinModel(Host.Model(body), new string[0], new string[0], new Dictionary<string, Material>());
+        Assert.False(other.IsOn(Host.Skins()[0], "MercBody"));
     }
 
     [Fact]

@@ -92,7 +92,7 @@ internal sealed class SkinModel
         // Guarded because the index can be out of range for this controller's list.
         if (idx >= 0 && idx < msc.skins.Length && msc.skins[idx] == skin) return true;
 
-        // The cache is static: every instance shares the first skin and body it resolved, and a
+        // The cache is per instance: it holds the first skin and body this instance resolved, and a
         // not-found result is cached too.
         if (ourLocalIndex == -2) // not resolved yet
         {
@@ -105,7 +105,7 @@ internal sealed class SkinModel
     }
 
     /// <summary>-2 = not resolved yet; -1 = not found; >= 0 = the skin's local index.</summary>
-    private static int ourLocalIndex = -2;
+    private int ourLocalIndex = -2;
     private readonly List<Renderer> Hidden = new();
     private readonly Dictionary<Renderer, Material> lobbyMats = new();
 
