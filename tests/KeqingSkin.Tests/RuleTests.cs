@@ -131,6 +131,6 @@ public class RuleTests
         Assert.Null(new GameProperty(typeof(TwoIndexers), "Item").Find());
         // a missing game method turns the physics off rather than binding nothing
         Assert.Throws<MissingMethodException>(() =>
-            SkinPhysics.ai<Action<DynamicBone>>(new GameMethod(typeof(DynamicBone), "InitParticles")));
+            SkinPhysics.Bind<Action<DynamicBone>>(new GameMethod(typeof(DynamicBone), "InitParticles")));
     }
 }

@@ -25,10 +25,10 @@ namespace Brateria.Shared.Skins
       resolved = true;
       try
       {
-        dbSetup = ai<Action<DynamicBone>>(SharedGameMembers.DynamicBone_SetupParticles);
-        dbInit = ai<Action<DynamicBone>>(SharedGameMembers.DynamicBone_InitTransforms);
-        dbReset = ai<Action<DynamicBone>>(SharedGameMembers.DynamicBone_ResetParticlesPosition);
-        dbStep = ai<Action<DynamicBone, float>>(SharedGameMembers.DynamicBone_UpdateDynamicBones);
+        dbSetup = Bind<Action<DynamicBone>>(SharedGameMembers.DynamicBone_SetupParticles);
+        dbInit = Bind<Action<DynamicBone>>(SharedGameMembers.DynamicBone_InitTransforms);
+        dbReset = Bind<Action<DynamicBone>>(SharedGameMembers.DynamicBone_ResetParticlesPosition);
+        dbStep = Bind<Action<DynamicBone, float>>(SharedGameMembers.DynamicBone_UpdateDynamicBones);
         // Reached only when all four delegates bound; any throw leaves ok false and the delegates
         // unusable.
         ok = true;
@@ -194,7 +194,7 @@ namespace Brateria.Shared.Skins
     }
 
     // game method or nothing (throws with the game method name)
-    internal static T ai<T>(GameMethod method) where T : Delegate
+    internal static T Bind<T>(GameMethod method) where T : Delegate
     {
       var m = method.Find();
       if (m == null)
