@@ -58,8 +58,8 @@ namespace KeqingSkin
         private readonly float[] w = new float[2];          // w[i]: 0 = Merc's pose, 1 = the grip
         private readonly Vector3[] extra = new Vector3[2];  // extra[i]: how far the hand must move to get the forearm out of the skirt
         private readonly HashSet<Light> swordLights = new();
-        private Quaternion skirtPd;                         // Merc's pelvis delta and where that pelvis is, copied once
-        private Vector3 skirtPp;                            //   per frame in Arms for OutOfSkirt
+        private Quaternion skirtPelvisDelta;                // Merc's pelvis delta and where that pelvis is, copied once
+        private Vector3 skirtPelvisPos;                     //   per frame in Arms for OutOfSkirt
 
         private void Awake()
         {
@@ -301,9 +301,9 @@ namespace KeqingSkin
             var pole = P(kc) + Delta(thigh[i]) * KeqingSkinPlugin.Forward * 0.5f;
 
             // The foot is aimed 3.7 cm above Merc's.
-            var topex = P(mf) + Vector3.up * HEEL_EXTRA;
+            var footTarget = P(mf) + Vector3.up * HEEL_EXTRA;
 
-            IK(kt, kc, kf, topex, pole);
+            IK(kt, kc, kf, footTarget, pole);
 
             // Foot and toe are copied after the IK, so they end on Merc's rotation rather than
             // whatever the IK left.
@@ -340,24 +340,24 @@ namespace KeqingSkin
             if (sword == null || grip[0] == null || grip[1] == null) return;
 
             // Merc's own pelvis delta and where that pelvis is, for OutOfSkirt, frozen for the whole resolve.
-            if (pelvis.merc != null) { skirtPd = Delta(pelvis); skirtPp = P(pelvis.merc); }
-            var both = 0f;
+            if (pelvis.merc != null) { skirtPelvisDelta = Delta(pelvis); skirtPelvisPos = P(pelvis.merc); }
+            var hold = 0f;
             // In the lobby the right hand always grips. How far Merc's right hand is off the grip
-            // (both) becomes how far the sword is carried into Keqing's right hand instead. The
-            // left weight is scaled by the original right weight: w[1] = 0.25 gives both = 0.75,
+            // (hold) becomes how far the sword is carried into Keqing's right hand instead. The
+            // left weight is scaled by the original right weight: w[1] = 0.25 gives hold = 0.75,
             // and w[0] = 0.8 becomes 0.2.
             if (model.InLobby)
             {
-                both = 1f - w[1];
+                hold = 1f - w[1];
                 w[1] = 1f;
-                w[0] *= 1f - both;
+                w[0] *= 1f - hold;
             }
             extra[0] = extra[1] = Vector3.zero;
 
             // Up to three passes: solve, then push each forearm out of the skirt where it still overlaps.
             for (var pass = 0; pass < 3; pass++)
             {
-                SolveArms(both);
+                SolveArms(hold);
                 var clear = true;
                 for (var i = 0; i < 2; i++)
                 {
@@ -373,19 +373,19 @@ namespace KeqingSkin
         // Moves Keqing's sword by `t` of the way to where its grip sits on `hand`.
         private void PutSwordInHand(Transform hand, Transform grip, float t)
         {
-            var invTip = Quaternion.Inverse(R(sword));
-            var invGlow = invTip * R(grip);
-            var toGlow = invTip * (P(grip) - P(sword));
+            var invSword = Quaternion.Inverse(R(sword));
+            var gripRot = invSword * R(grip);
+            var gripOffset = invSword * (P(grip) - P(sword));
             // The rotation and position that put the grip exactly on the hand, in place and
             // orientation.
-            var targetRotation = R(hand) * Quaternion.Inverse(invGlow);
-            var targetPosition = P(hand) - targetRotation * toGlow;
+            var targetRotation = R(hand) * Quaternion.Inverse(gripRot);
+            var targetPosition = P(hand) - targetRotation * gripOffset;
 
             // Read before the rotation changes, and interpolated from by t. With t = 1 the grip
             // lands on the hand; with 0.5 the sword goes halfway.
-            var restRotation = P(sword);
+            var startPosition = P(sword);
             SetR(sword, Quaternion.Slerp(R(sword), targetRotation, t));
-            sword.position = transform.TransformPoint(Vector3.Lerp(restRotation, targetPosition, t));
+            sword.position = transform.TransformPoint(Vector3.Lerp(startPosition, targetPosition, t));
         }
 
         // The largest push out of the skirt over four points from elbow to wrist.
@@ -485,10 +485,7 @@ namespace KeqingSkin
         private Vector3 OutOfSkirt(Vector3 p)
         {
             if (pelvis.merc == null) return p;
-            var r = skirtPd;
-            var c0 = skirtPp;
-
-            var local = Quaternion.Inverse(r) * (p - c0);
+            var local = Quaternion.Inverse(skirtPelvisDelta) * (p - skirtPelvisPos);
             // Above 0.12 or below the hem in the pelvis frame, the point is outside the band and
             // is returned unchanged.
             if (local.y > NEAR || local.y < SKIRT_BOTTOM) return p;
@@ -516,7 +513,7 @@ namespace KeqingSkin
             // height. At z = 0.15 in front with d = 0.30, q = 0.25 and push = 1, so z doubles to
             // 0.30.
             var push = 1f / Mathf.Sqrt(q) - 1;
-            return c0 + r * (local + across * (a * push) + outward * (z * push));
+            return skirtPelvisPos + skirtPelvisDelta * (local + across * (a * push) + outward * (z * push));
         }
 
         // ───── the skirts
@@ -604,7 +601,7 @@ namespace KeqingSkin
             var cols = new List<Col>();
             if (new[] { "kq_thigh.l", "kq_thigh.r", "kq_calf.l", "kq_calf.r", "kq_foot.l", "kq_foot.r", "kq_neck" }.All(rp.ContainsKey))
             {
-                void Ca(string name, string bone, Vector3 a, Vector3 b, float radius)
+                void Capsule(string name, string bone, Vector3 a, Vector3 b, float radius)
                 {
                     if (!model.bones.TryGetValue(bone, out var host) || !rp.ContainsKey(bone)) return;
                     var ri = Quaternion.Inverse(rr[bone]);
@@ -628,14 +625,14 @@ namespace KeqingSkin
 
                 foreach (var l in new[] { "l", "r" })
                 {
-                    Ca("thigh." + l, "kq_thigh." + l, rp["kq_thigh." + l], rp["kq_calf." + l], 0.07f);
-                    Ca("calf." + l, "kq_calf." + l, rp["kq_calf." + l], rp["kq_foot." + l], HAND_MARGIN);
+                    Capsule("thigh." + l, "kq_thigh." + l, rp["kq_thigh." + l], rp["kq_calf." + l], 0.07f);
+                    Capsule("calf." + l, "kq_calf." + l, rp["kq_calf." + l], rp["kq_foot." + l], HAND_MARGIN);
                 }
-                var thigh = (rp["kq_thigh.l"] + rp["kq_thigh.r"]) * 0.5f;
+                var hips = (rp["kq_thigh.l"] + rp["kq_thigh.r"]) * 0.5f;
                 var neck = rp["kq_neck"];
                 // The hips and torso capsules hang on Merc's pelvis and chest bones.
-                Ca("hips", "pelvis", thigh + Vector3.left * 0.05f, thigh + Vector3.right * 0.05f, 0.12f);
-                Ca("torso", "chest", Vector3.Lerp(thigh, neck, 0.3f), neck + Vector3.down * 0.12f, 0.11f);
+                Capsule("hips", "pelvis", hips + Vector3.left * 0.05f, hips + Vector3.right * 0.05f, 0.12f);
+                Capsule("torso", "chest", Vector3.Lerp(hips, neck, 0.3f), neck + Vector3.down * 0.12f, 0.11f);
             }
 
             physics = new SkinPhysics(transform, "KeqingPhysics");
@@ -652,22 +649,22 @@ namespace KeqingSkin
                     if (breastOk) SkinPhysics.TuneBreast(physics.Add(root), bodyJiggle);
                     continue;
                 }
-                var dop = physics.Add(root);
+                var dynamicBone = physics.Add(root);
                 // Matches on the name after its first four characters.
                 var name = root.name.Substring(4);
                 float radius;
-                if (name.StartsWith("Skirt")) radius = Set(dop, 0.55f, 0.2f, 0.6f, 0.6f, 0.02f);
-                else if (name.StartsWith("SleeveB")) radius = Set(dop, 0.5f, 0.12f, 0.4f, 0.6f, 0.02f);
-                else if (name.StartsWith("HairB")) radius = Set(dop, 0.45f, 0.12f, 0.35f, 0.6f, 0.025f);
-                else if (name.StartsWith("Vision")) radius = Set(dop, 0.5f, 0.15f, 0.5f, 0.6f, 0.015f);
-                else radius = Set(dop, 0.5f, 0.25f, 0.75f, 0.7f, 0.01f);
+                if (name.StartsWith("Skirt")) radius = Set(dynamicBone, 0.55f, 0.2f, 0.6f, 0.6f, 0.02f);
+                else if (name.StartsWith("SleeveB")) radius = Set(dynamicBone, 0.5f, 0.12f, 0.4f, 0.6f, 0.02f);
+                else if (name.StartsWith("HairB")) radius = Set(dynamicBone, 0.45f, 0.12f, 0.35f, 0.6f, 0.025f);
+                else if (name.StartsWith("Vision")) radius = Set(dynamicBone, 0.5f, 0.15f, 0.5f, 0.6f, 0.015f);
+                else radius = Set(dynamicBone, 0.5f, 0.25f, 0.75f, 0.7f, 0.01f);
 
                 var chain = root.GetComponentsInChildren<Transform>(true)
                                .Where(t => rp.ContainsKey(t.name))
                                .Select(t => rp[t.name]).ToList();
                 // A chain skips any collider that one of its points, root excluded, touches at
                 // rest, with 1 cm to spare. Otherwise the chain would start inside it.
-                dop.m_Colliders = cols
+                dynamicBone.m_Colliders = cols
                     .Where(col => !chain.Skip(1).Any(p => DistToSegment(p, col.a, col.b) < col.radius + radius + 0.01f))
                     .Select(col => col.c).ToList();
             }
@@ -710,10 +707,10 @@ namespace KeqingSkin
         private struct Bone
         {
             public Transform kq;
+            public Transform merc;
             /// <summary>
             /// Merc's rest rotation is kept inverted so Delta is a single multiply.
             /// </summary>
-            public Transform merc;
             public Quaternion mercRestInv;
             public Quaternion kqRest;
         }
