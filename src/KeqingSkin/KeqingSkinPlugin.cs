@@ -197,7 +197,7 @@ namespace KeqingSkin
       Dictionary<string, Material> mats)
     {
       Dictionary<Transform, Transform> map;
-      var renders = SkinAttach.Attach(model, Template, TplModel, mats, RendererOrder, null, SWORD_SCALE, out map);
+      var renders = SkinAttach.Attach(model, Template, TplModel, mats, RendererOrder, null, 0.8f, out map);
 
       // left grip pose, see SetupLeftGrip
       var gripL = map.Values.FirstOrDefault(x => x.name == "kq_grip.l");

@@ -488,11 +488,11 @@ namespace KeqingSkin
             var local = Quaternion.Inverse(skirtPelvisDelta) * (p - skirtPelvisPos);
             // Above 0.12 or below the hem in the pelvis frame, the point is outside the band and
             // is returned unchanged.
-            if (local.y > NEAR || local.y < SKIRT_BOTTOM) return p;
+            if (local.y > SKIRT_TOP || local.y < SKIRT_BOTTOM) return p;
 
             // The half-widths go from SkirtTop at the top to SkirtHem at the hem. At y = -0.05
             // they are halfway: (0.235, 0.25, 0.12).
-            var half = Vector3.Lerp(SkirtTop, SkirtHem, Mathf.InverseLerp(NEAR, SKIRT_BOTTOM, local.y));
+            var half = Vector3.Lerp(SkirtTop, SkirtHem, Mathf.InverseLerp(SKIRT_TOP, SKIRT_BOTTOM, local.y));
 
             var outward = KeqingSkinPlugin.Forward;
             var across = Vector3.Cross(Vector3.up, outward).normalized;
@@ -626,7 +626,7 @@ namespace KeqingSkin
                 foreach (var l in new[] { "l", "r" })
                 {
                     Capsule("thigh." + l, "kq_thigh." + l, rp["kq_thigh." + l], rp["kq_calf." + l], 0.07f);
-                    Capsule("calf." + l, "kq_calf." + l, rp["kq_calf." + l], rp["kq_foot." + l], HAND_MARGIN);
+                    Capsule("calf." + l, "kq_calf." + l, rp["kq_calf." + l], rp["kq_foot." + l], 0.05f);
                 }
                 var hips = (rp["kq_thigh.l"] + rp["kq_thigh.r"]) * 0.5f;
                 var neck = rp["kq_neck"];
