@@ -135,18 +135,18 @@ namespace KeqingSkin
       var u = Vector3.ProjectOnPlane(gripR, d);
       var v = Vector3.Cross(d, u).normalized;
       var m = Matrix4x4.Scale(new Vector3(-1, 1, 1));
-      var lhR = Matrix4x4.Rotate(RestRot["kq_hand.r"]);
-      var lhL = Matrix4x4.Rotate(RestRot["kq_hand.l"]);
+      var handRestR = Matrix4x4.Rotate(RestRot["kq_hand.r"]);
+      var handRestL = Matrix4x4.Rotate(RestRot["kq_hand.l"]);
       // The left hand's rest rotation relative to the x-mirrored right hand.
-      var delta = (m * lhR * m).inverse * lhL;
+      var delta = (m * handRestR * m).inverse * handRestL;
       // reflection across the plane spanned by d and u
-      var rot = Matrix4x4.identity;
+      var reflection = Matrix4x4.identity;
       for (int i = 0; i < 3; i++)
         for (int j = 0; j < 3; j++)
-          rot[i, j] = (i == j ? 1 : 0) - 2f * v[i] * v[j];
-      // rot and m are both reflections, so their product with rotations is a proper rotation that
-      // LookRotation can rebuild.
-      var world = rot * Matrix4x4.Rotate(handR) * m * delta;
+          reflection[i, j] = (i == j ? 1 : 0) - 2f * v[i] * v[j];
+      // reflection and m are both reflections, so their product with rotations is a proper rotation
+      // that LookRotation can rebuild.
+      var world = reflection * Matrix4x4.Rotate(handR) * m * delta;
       GripLeftRot = Quaternion.LookRotation(world.GetColumn(2), world.GetColumn(1));
       var scale = Mathf.Abs(TplModel.GetComponentsInChildren<Transform>(true).First(x => x.name == "kq_sword").lossyScale.x
         / TplModel.lossyScale.x);
@@ -174,8 +174,8 @@ namespace KeqingSkin
           if (new[] { a1, a2, m1, m2 }.All(RestPos.ContainsKey))
             Align[a1] = Quaternion.FromToRotation(Dir(a1, a2), Dir(m1, m2));
         // the hand takes the forearm's alignment
-        if (Align.TryGetValue("kq_lower_arm." + s, out var fan))
-          Align["kq_hand." + s] = fan;
+        if (Align.TryGetValue("kq_lower_arm." + s, out var forearm))
+          Align["kq_hand." + s] = forearm;
       }
       // forward: the horizontal foot-to-toe direction
       if (RestPos.ContainsKey("toe.l") && RestPos.ContainsKey("foot.l"))
@@ -227,21 +227,21 @@ namespace KeqingSkin
     static Material ConvertMaterial(Material src, Shader hg, string part)
     {
       var m = SkinAssets.NewHG(hg, "matKeqingSkin_" + part, src);
-      var glow = part == "Keqing_Sword";
+      var isSword = part == "Keqing_Sword";
       var tex = SkinAssets.EmissionMap(src);
       // Glow is set only when the source material has an emission texture.
-      if ((part == "Keqing_Body" || part == "Keqing_Gem" || glow) && tex != null)
+      if ((part == "Keqing_Body" || part == "Keqing_Gem" || isSword) && tex != null)
       {
         // the body's emission is the eyes
-        SkinAssets.SetGlow(m, tex, glow ? Power(SwordGlow, SwordPower) : part == "Keqing_Gem" ? Power(GemGlow, GemPower) : Power(EyesGlow, EyesPower));
+        SkinAssets.SetGlow(m, tex, isSword ? Power(SwordGlow, SwordPower) : part == "Keqing_Gem" ? Power(GemGlow, GemPower) : Power(EyesGlow, EyesPower));
       }
-      if (!glow)
+      if (!isSword)
       { // darker tint on hair and the other parts
         // The sword keeps an untinted color.
         var w = part == "Keqing_Hair" ? 0.88f : 0.95f;
         m.SetColor("_Color", new Color(w, w, w));
       }
-      SkinAssets.SetSurface(m, glow ? 0.4f : 0.05f, !glow);
+      SkinAssets.SetSurface(m, isSword ? 0.4f : 0.05f, !isSword);
       return m;
     }
   }
