@@ -34,7 +34,7 @@ internal static class SkinRegistration
         // The token must be registered for the skin name to resolve to the display name.
         LanguageAPI.Add(token, displayName);
 
-        var baseModelSkin = bodyModel.GetComponent<ModelSkinController>();
+        var bodySkins = bodyModel.GetComponent<ModelSkinController>();
         var skin = R2API.Skins.CreateNewSkinDef(new SkinDefParamsInfo
         {
             Name = skinName,
@@ -42,8 +42,8 @@ internal static class SkinRegistration
             Icon = icon,
             RootObject = bodyModel,
             // The body's first skin as base.
-            BaseSkins = baseModelSkin != null && baseModelSkin.skins.Length > 0
-                ? new[] { baseModelSkin.skins[0] }
+            BaseSkins = bodySkins != null && bodySkins.skins.Length > 0
+                ? new[] { bodySkins.skins[0] }
                 : Array.Empty<RoR2.SkinDef>(),
             RendererInfos = bodyInfos,
             GameObjectActivations = Array.Empty<SkinDefParams.GameObjectActivation>(),
@@ -54,14 +54,14 @@ internal static class SkinRegistration
         // Appends the skin to the body's own skin list.
         R2API.Skins.AddSkinToCharacter(bodyPrefab, skin);
 
-        var modelSkins = displayModel.GetComponent<ModelSkinController>()
+        var displaySkins = displayModel.GetComponent<ModelSkinController>()
             ?? displayPrefab.GetComponentInChildren<ModelSkinController>(true);
         // Gives the select-screen model a copy of the body's list, now holding the new skin, so
         // both index skins the same way. Clone keeps the two arrays separate, and the Contains
         // check skips the copy once the skin is there.
-        if (modelSkins != null && baseModelSkin != null &&
-            !modelSkins.skins.Contains(skin))
-            modelSkins.skins = (RoR2.SkinDef[])baseModelSkin.skins.Clone();
+        if (displaySkins != null && bodySkins != null &&
+            !displaySkins.skins.Contains(skin))
+            displaySkins.skins = (RoR2.SkinDef[])bodySkins.skins.Clone();
         return skin;
     }
 }
