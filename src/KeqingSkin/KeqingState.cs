@@ -431,9 +431,9 @@ namespace KeqingSkin
                     if (w[i] <= 1e-3f) continue;
                     // Merc's shoulder-to-hand reach, scaled to Keqing's arm and laid from her
                     // shoulder: where her hand would be.
-                    var widen = (P(mh[i]) - P(mu[i])) * KeqingSkinPlugin.ArmRatio;
+                    var reach = (P(mh[i]) - P(mu[i])) * KeqingSkinPlugin.ArmRatio;
                     var ww = w[i] * w[i];
-                    move += (OutOfSkirt(P(ku[i]) + widen) + extra[i] - P(grip[i])) * ww;
+                    move += (OutOfSkirt(P(ku[i]) + reach) + extra[i] - P(grip[i])) * ww;
                     acc += ww;
                 }
                 // move is in the model's local space, so it becomes a world vector before it is
