@@ -98,11 +98,11 @@ namespace Brateria.Shared.Skins
       {
         var tip = new GameObject(bone.name + "_tip");
         tip.transform.SetParent(bone, false);
-        var lossy = Mathf.Abs(bone.lossyScale.x / modelRoot.lossyScale.x);
+        var scale = Mathf.Abs(bone.lossyScale.x / modelRoot.lossyScale.x);
         // The offset is in model-root space. Inverse(rest) turns it into the bone's local frame,
         // and dividing by the bone's scale relative to the root keeps its length; the Max avoids
         // dividing by zero.
-        tip.transform.localPosition = Quaternion.Inverse(rest) * offset / Mathf.Max(1e-5f, lossy);
+        tip.transform.localPosition = Quaternion.Inverse(rest) * offset / Mathf.Max(1e-5f, scale);
       }
       Tip(left, lr);
       Tip(right, rr);
